@@ -231,7 +231,10 @@ namespace quadeza
 
         static void ExecSync(string cmd, string args)
         {
-            Process p = Process.Start(new ProcessStartInfo(cmd.Replace('/', '\\'), args));
+            // Mono splits the arguments with shell rules, where a backslash escapes the next
+            // character, so on Unix each one is doubled to reach the tool as written.
+            string startArgs = Environment.OSVersion.Platform == PlatformID.Unix ? args.Replace(@"\", @"\\") : args;
+            Process p = Process.Start(new ProcessStartInfo(cmd.Replace('/', '\\'), startArgs));
             p.WaitForExit();
             if (p.ExitCode != 0)
             {
