@@ -8,6 +8,7 @@ namespace quadeza.Tests
     {
         const string Template = "<XboxLiveSubmissionProject><ContentProject><Contents/></ContentProject></XboxLiveSubmissionProject>";
         const string LongName = "loadscreen_abcdefghijklmnopqrstuvwxyz_0123456789.iwi";
+        const string LongNameB = "loadscreen_abcdefghijklmnopqrstuvwxyz_0123456789_b.iwi";
 
         static GameTree Tree360(string platformAttribute, string language = "english")
         {
@@ -84,13 +85,13 @@ namespace quadeza.Tests
         [InlineData("dlc.quadeza", "", "", "Missing 'Platform'")]
         [InlineData("dlc.quadeza", "Platform='pc'", "", "Unknown 'Platform'")]
         [InlineData("-deploy dlc.quadeza", "Platform='360'", "", "-deploy not supported on 360")]
-        [InlineData("dlc.quadeza", "Platform='360'", LongName + "\nloadscreen_abcdefghijklmnopqrstuvwxyz_0123456789_b.iwi\n", "Ambiguous output name")]
+        [InlineData("dlc.quadeza", "Platform='360'", LongName + "\n" + LongNameB + "\n", "Ambiguous output name")]
         public void ErrorsPrintErrorAndExitWithOne(string args, string platformAttribute, string listed, string message)
         {
             using (GameTree t = Tree360(platformAttribute))
             {
                 t.Write(@"main\images\" + LongName, "a");
-                t.Write(@"main\images\loadscreen_abcdefghijklmnopqrstuvwxyz_0123456789_b.iwi", "b");
+                t.Write(@"main\images\" + LongNameB, "b");
                 t.Write(@"zone_source\english\external_files\mp_a.txt", listed);
 
                 int exitCode;
