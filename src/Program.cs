@@ -259,12 +259,15 @@ namespace quadeza
             string make_package_npdrm = PS3_ROOT + @"\host-win32\bin\make_package_npdrm.exe";
             string datFilename = packName + ".dat";
             string defFilename = packName + ".def";
+            // Paths are quoted so a space in them does not split the argument; the directory loses
+            // its trailing backslash, which would escape the closing quote.
+            string quotedTgtDir = "\"" + tgtDirName.TrimEnd('\\') + "\"";
 
             Console.WriteLine("Making edat file...");
             // The PATH change is visible to the child process and restored afterwards; if the tool
             // fails, the exception skips the restore.
             Environment.SetEnvironmentVariable("path", new_path);
-            string args = (basedir + datFilename) + " " + tgtDirName + @"USRDIR\" + packName + ".edat";
+            string args = "\"" + (basedir + datFilename) + "\" \"" + tgtDirName + @"USRDIR\" + packName + ".edat\"";
             ExecSync(make_edata_npdrm, args);
             Environment.SetEnvironmentVariable("path", path);
 
@@ -273,7 +276,7 @@ namespace quadeza
                 Console.WriteLine("Starting cellftp client on kit (if this fails, your kit is probably either in system software mode or disconnected in the Target Manager)...");
                 // Both the host and file-serving directories are the temporary pack directory, so
                 // the kit sees its contents as app_home.
-                args = "-h " + tgtDirName + " -f " + tgtDirName + " -r " + PS3_ROOT + "/target/images/cellftp.self";
+                args = "-h " + quotedTgtDir + " -f " + quotedTgtDir + " -r " + PS3_ROOT + "/target/images/cellftp.self";
                 ExecSync(ps3run, args);
 
                 Console.WriteLine("Copying files to kit...");
@@ -300,7 +303,7 @@ namespace quadeza
             {
                 Console.WriteLine("Building package file...");
                 Environment.SetEnvironmentVariable("path", new_path);
-                args = (basedir + defFilename) + " " + tgtDirName;
+                args = "\"" + (basedir + defFilename) + "\" " + quotedTgtDir;
                 ExecSync(make_package_npdrm, args);
                 Environment.SetEnvironmentVariable("path", path);
             }
