@@ -291,6 +291,7 @@ namespace quadeza
                 Console.WriteLine("Sending copy command...");
                 args = "-c2 -p2 -i \"" + fileName + "\"";
                 ExecSync(ps3run, args);
+                File.Delete(fileName);
 
                 // HACK: ps3run returns immediately after sending a copy command. Deleting the target
                 // directory is not safe, since some files might not have been copied yet. As a temporary
@@ -351,6 +352,7 @@ namespace quadeza
                 }
             }
             DeployPs3(tmpdir, packName);
+            Directory.Delete(tmpdir, true);
         }
 
         static void DoDlcPack360(XmlElement dlcPack)
@@ -390,7 +392,10 @@ namespace quadeza
 
             // The output goes beside the project file, named after the pack with ".out.xlast"
             // appended.
-            xlast.Save(new StreamWriter(basedir + targetXlast + ".out.xlast"));
+            using (StreamWriter writer = new StreamWriter(basedir + targetXlast + ".out.xlast"))
+            {
+                xlast.Save(writer);
+            }
         }
 
         static int Main(string[] args)
