@@ -439,7 +439,7 @@ namespace quadeza
                 {
                     // basedir always ends with a backslash, because every path below is built by
                     // plain string concatenation onto it.
-                    basedir = Path.GetDirectoryName(Environment.CurrentDirectory + "\\" + project) + @"\";
+                    basedir = Path.GetDirectoryName(Path.GetFullPath(project)) + @"\";
                     XmlDocument quadeza = new XmlDocument();
                     quadeza.Load(project);
                     // Each pack sets the static platform before processing, since FixupFilename

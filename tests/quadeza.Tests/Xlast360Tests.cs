@@ -59,7 +59,7 @@ namespace quadeza.Tests
         }
 
         [Fact]
-        public void LanguageOptionTakesLanguageFoldersFirst()
+        public void LanguageOptionTakesLanguageFoldersFirstWithAbsoluteProjectPath()
         {
             using (GameTree t = Tree360("Platform='360'", "french"))
             {
@@ -68,7 +68,7 @@ namespace quadeza.Tests
                 t.Write(@"zone_source\french\external_files\mp_a.txt", "vo.wav\n");
 
                 int exitCode;
-                t.Run("-lang french dlc.quadeza", out exitCode);
+                t.Run("-lang french \"" + t.PathOf(@"proj\dlc.quadeza") + "\"", out exitCode);
 
                 Assert.Equal(0, exitCode);
                 XmlDocument xlast = new XmlDocument();
